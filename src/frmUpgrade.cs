@@ -1,0 +1,128 @@
+using System;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
+
+namespace Upgrade
+{
+    public partial class frmUpgrade : Form
+    {
+
+        public frmUpgrade()
+        {
+            InitializeComponent();
+        }
+
+        private void frmUpgrade_Load(object sender, EventArgs e)
+        {
+            string FileName = "update.zip";
+            string aaa = string.Format("{0}", Environment.CurrentDirectory);
+            string[] sss = Directory.GetFiles(aaa + @"\Update");
+            // With no update files, just start the main program and quit.
+            if (sss == null || sss.Length == 0)
+            {
+                Process.Start(string.Format("{0}\\EasyKao.exe", Environment.CurrentDirectory));
+                Application.Exit();
+                return;
+            }
+            else
+            {
+                FileName = sss[0];
+            }
+            try
+            {
+                UnZip(FileName, aaa);
+            }
+            catch (System.Exception f)
+            {
+                MessageBox.Show(f.Message);
+                Application.Exit();
+                return;
+            }
+            Application.DoEvents();
+            // Runs whether UnZip returned true or false; only an exception thrown out of it skips
+            // the delete and restart.
+            Directory.Delete(aaa + @"\Update", true);
+            Process.Start(string.Format("{0}\\EasyKao.exe", Environment.CurrentDirectory));
+            string filename = Environment.CurrentDirectory + @"\update.log";
+            if (File.Exists(filename))
+            {
+                Process.Start(Environment.SystemDirectory + @"\notepad.exe ", filename);
+            }
+            Application.Exit();
+        }
+
+        public bool UnZip(string sourceFile, string destinationFile)
+        {
+            bool tf = true;
+            try
+            {
+                var s = new ZipInputStream(File.OpenRead(sourceFile));
+                ZipEntry theEntry;
+                while ((theEntry = s.GetNextEntry()) != null)
+                {
+                    string curDestFileName = destinationFile;
+                    string directorName = Path.GetFileName(theEntry.Name);
+                    // Directory entries have an empty file name and are skipped; folders are
+                    // created from each file's own path instead.
+                    if (directorName != string.Empty)
+                    {
+                        if (theEntry.CompressedSize == 0)
+                            break;
+                        // A resolved path must begin with the destination plus a separator, so
+                        // entries that climb out with ".." are skipped. With "C:\App",
+                        // "C:\AppX\a.dll" also fails, because the root checked is "C:\App\".
+                        string destRoot = Path.GetFullPath(destinationFile);
+                        if (!destRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                        {
+                            destRoot += Path.DirectorySeparatorChar;
+                        }
+                        string entryPath = Path.GetFullPath(destinationFile + "\\" + theEntry.Name);
+                        if (!entryPath.StartsWith(destRoot, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        curDestFileName = Path.GetDirectoryName(entryPath);
+                        if (!Directory.Exists(curDestFileName))
+                        {
+                            Directory.CreateDirectory(curDestFileName);
+                        }
+                        //校期前一文件是否存在，存在则删除之
+                        if (File.Exists(entryPath))
+                        {
+                            File.Delete(entryPath);
+                        }
+                        FileStream theDestFile = File.Create(entryPath);
+                        int size = 2048;
+                        byte[] data = new byte[2048];
+                        while (true)
+                        {
+                            // Read returns 0 at the end of the current entry, not the whole
+                            // archive.
+                            size = s.Read(data, 0, data.Length);
+                            if (size > 0)
+                            {
+                                theDestFile.Write(data, 0, size);
+                            }
+                            else
+                            {
+                                break;
+                            }
+                        }
+                        theDestFile.Close();                    
+                        Application.DoEvents();           
+                    }
+                }
+
+                s.Close();
+            }
+            catch (ICSharpCode.SharpZipLib.Zip.ZipException tfes)
+            {
+                MessageBox.Show(tfes.Message, "错误");
+                tf = false;
+            }
+            return tf;
+        }
+    }
+}
