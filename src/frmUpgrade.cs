@@ -32,7 +32,11 @@ namespace Upgrade
             }
             try
             {
-                UnZip(FileName, aaa);
+                if (!UnZip(FileName, aaa))
+                {
+                    Application.Exit();
+                    return;
+                }
             }
             catch (System.Exception f)
             {
@@ -41,7 +45,7 @@ namespace Upgrade
                 return;
             }
             Application.DoEvents();
-            // Runs whether UnZip returned true or false; only an exception thrown out of it skips
+            // Runs only when UnZip returned true; a false or an exception thrown out of it skips
             // the delete and restart.
             Directory.Delete(aaa + @"\Update", true);
             Process.Start(string.Format("{0}\\EasyKao.exe", Environment.CurrentDirectory));

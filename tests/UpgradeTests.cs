@@ -83,14 +83,14 @@ namespace Upgrade.Tests
         }
 
         [Fact]
-        public void APackageThatIsNoZipIsReportedAndTheRunGoesOn()
+        public void APackageThatIsNoZipIsReportedAndKept()
         {
             string app = Layout();
             File.WriteAllText(Path.Combine(app, "Update", "update.zip"), "not a zip");
             string output = Run(app, "search --sync --name ^OK$ search --name . getwindowname %@", ClickOk);
             Assert.Contains("\n错误\n", output);
-            Assert.False(Directory.Exists(Path.Combine(app, "Update")));
-            Assert.Contains("main program started in " + app, output);
+            Assert.True(File.Exists(Path.Combine(app, "Update", "update.zip")));
+            Assert.DoesNotContain("main program started", output);
             Assert.DoesNotContain("notepad:", output);
         }
 
