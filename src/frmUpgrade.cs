@@ -73,7 +73,7 @@ namespace Upgrade
                     if (directorName != string.Empty)
                     {
                         if (theEntry.CompressedSize == 0)
-                            break;
+                            continue;
                         // A resolved path must begin with the destination plus a separator, so
                         // entries that climb out with ".." are skipped. With "C:\App",
                         // "C:\AppX\a.dll" also fails, because the root checked is "C:\App\".

@@ -70,7 +70,7 @@ namespace Upgrade.Tests
         [Fact]
         public void UnpacksThePackageRestartsAndShowsTheLog()
         {
-            string app = Layout(("a.txt", "new"), ("sub/b.txt", "in sub"), ("update.log", "版本 2"), ("../outside.txt", "out"));
+            string app = Layout(("a.txt", "new"), ("empty.txt", ""), ("sub/b.txt", "in sub"), ("update.log", "版本 2"), ("../outside.txt", "out"));
             File.WriteAllText(Path.Combine(app, "a.txt"), "old");
             string output = Run(app);
             Assert.Equal("new", File.ReadAllText(Path.Combine(app, "a.txt")));
