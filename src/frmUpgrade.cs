@@ -18,7 +18,7 @@ namespace Upgrade
         {
             string FileName = "update.zip";
             string aaa = string.Format("{0}", Environment.CurrentDirectory);
-            string[] sss = Directory.GetFiles(aaa + @"\Update");
+            string[] sss = Directory.Exists(aaa + @"\Update") ? Directory.GetFiles(aaa + @"\Update") : null;
             // With no update files, just start the main program and quit.
             if (sss == null || sss.Length == 0)
             {

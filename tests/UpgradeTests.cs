@@ -65,6 +65,8 @@ namespace Upgrade.Tests
             string[] before = Listing(app);
             Assert.Contains("main program started in " + app, Run(app));
             Assert.Equal(before, Listing(app));
+            Directory.Delete(Path.Combine(app, "Update"));
+            Assert.Contains("main program started in " + app, Run(app));
         }
 
         [Fact]
