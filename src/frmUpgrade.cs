@@ -62,7 +62,7 @@ namespace Upgrade
             bool tf = true;
             try
             {
-                var s = new ZipInputStream(File.OpenRead(sourceFile));
+                using var s = new ZipInputStream(File.OpenRead(sourceFile));
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
