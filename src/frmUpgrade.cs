@@ -97,7 +97,7 @@ namespace Upgrade
                         {
                             File.Delete(entryPath);
                         }
-                        FileStream theDestFile = File.Create(entryPath);
+                        using FileStream theDestFile = File.Create(entryPath);
                         int size = 2048;
                         byte[] data = new byte[2048];
                         while (true)
