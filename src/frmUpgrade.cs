@@ -16,11 +16,11 @@ namespace Upgrade
 
         private void frmUpgrade_Load(object sender, EventArgs e)
         {
-            string FileName = "update.zip";
-            string aaa = string.Format("{0}", Environment.CurrentDirectory);
-            string[] sss = Directory.Exists(aaa + @"\Update") ? Directory.GetFiles(aaa + @"\Update") : null;
+            string packageFile = "update.zip";
+            string appFolder = Environment.CurrentDirectory;
+            string[] updateFiles = Directory.Exists(appFolder + @"\Update") ? Directory.GetFiles(appFolder + @"\Update") : null;
             // With no update files, just start the main program and quit.
-            if (sss == null || sss.Length == 0)
+            if (updateFiles == null || updateFiles.Length == 0)
             {
                 Process.Start(string.Format("{0}\\EasyKao.exe", Environment.CurrentDirectory));
                 Application.Exit();
@@ -28,31 +28,31 @@ namespace Upgrade
             }
             else
             {
-                FileName = sss[0];
+                packageFile = updateFiles[0];
             }
             try
             {
-                if (!UnZip(FileName, aaa))
+                if (!UnZip(packageFile, appFolder))
                 {
                     Application.Exit();
                     return;
                 }
             }
-            catch (System.Exception f)
+            catch (Exception ex)
             {
-                MessageBox.Show(f.Message);
+                MessageBox.Show(ex.Message);
                 Application.Exit();
                 return;
             }
             Application.DoEvents();
             // Runs only when UnZip returned true; a false or an exception thrown out of it skips
             // the delete and restart.
-            Directory.Delete(aaa + @"\Update", true);
+            Directory.Delete(appFolder + @"\Update", true);
             Process.Start(string.Format("{0}\\EasyKao.exe", Environment.CurrentDirectory));
-            string filename = Environment.CurrentDirectory + @"\update.log";
-            if (File.Exists(filename))
+            string logFile = Environment.CurrentDirectory + @"\update.log";
+            if (File.Exists(logFile))
             {
-                Process.Start(Environment.SystemDirectory + @"\notepad.exe ", filename);
+                Process.Start(Environment.SystemDirectory + @"\notepad.exe ", logFile);
             }
             Application.Exit();
         }
