@@ -57,42 +57,42 @@ namespace Upgrade
             Application.Exit();
         }
 
-        public bool UnZip(string sourceFile, string destinationFile)
+        public bool UnZip(string sourceFile, string destinationFolder)
         {
-            bool tf = true;
+            bool succeeded = true;
             try
             {
                 using var s = new ZipInputStream(File.OpenRead(sourceFile));
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    string curDestFileName = destinationFile;
-                    string directorName = Path.GetFileName(theEntry.Name);
+                    string destFolder = destinationFolder;
+                    string fileName = Path.GetFileName(theEntry.Name);
                     // Directory entries have an empty file name and are skipped; folders are
                     // created from each file's own path instead.
-                    if (directorName != string.Empty)
+                    if (fileName != string.Empty)
                     {
                         if (theEntry.CompressedSize == 0)
                             continue;
                         // A resolved path must begin with the destination plus a separator, so
                         // entries that climb out with ".." are skipped. With "C:\App",
                         // "C:\AppX\a.dll" also fails, because the root checked is "C:\App\".
-                        string destRoot = Path.GetFullPath(destinationFile);
+                        string destRoot = Path.GetFullPath(destinationFolder);
                         if (!destRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         {
                             destRoot += Path.DirectorySeparatorChar;
                         }
-                        string entryPath = Path.GetFullPath(destinationFile + "\\" + theEntry.Name);
+                        string entryPath = Path.GetFullPath(destinationFolder + "\\" + theEntry.Name);
                         if (!entryPath.StartsWith(destRoot, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
                         }
-                        curDestFileName = Path.GetDirectoryName(entryPath);
-                        if (!Directory.Exists(curDestFileName))
+                        destFolder = Path.GetDirectoryName(entryPath);
+                        if (!Directory.Exists(destFolder))
                         {
-                            Directory.CreateDirectory(curDestFileName);
+                            Directory.CreateDirectory(destFolder);
                         }
-                        //校期前一文件是否存在，存在则删除之
+                        //检查前一文件是否存在，存在则删除之
                         if (File.Exists(entryPath))
                         {
                             File.Delete(entryPath);
@@ -121,12 +121,12 @@ namespace Upgrade
 
                 s.Close();
             }
-            catch (ICSharpCode.SharpZipLib.Zip.ZipException tfes)
+            catch (ZipException ex)
             {
-                MessageBox.Show(tfes.Message, "错误");
-                tf = false;
+                MessageBox.Show(ex.Message, "错误");
+                succeeded = false;
             }
-            return tf;
+            return succeeded;
         }
     }
 }
