@@ -66,7 +66,7 @@ namespace Upgrade
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    string destFolder = destinationFolder;
+                    string entryFolder = destinationFolder;
                     string fileName = Path.GetFileName(theEntry.Name);
                     // Directory entries have an empty file name and are skipped; folders are
                     // created from each file's own path instead.
@@ -87,10 +87,10 @@ namespace Upgrade
                         {
                             continue;
                         }
-                        destFolder = Path.GetDirectoryName(entryPath);
-                        if (!Directory.Exists(destFolder))
+                        entryFolder = Path.GetDirectoryName(entryPath);
+                        if (!Directory.Exists(entryFolder))
                         {
-                            Directory.CreateDirectory(destFolder);
+                            Directory.CreateDirectory(entryFolder);
                         }
                         //检查前一文件是否存在，存在则删除之
                         if (File.Exists(entryPath))
